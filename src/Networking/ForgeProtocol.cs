@@ -1,0 +1,24 @@
+/*
+ * Defines byte-sized codes for the two forge operations and for the three answers a host can give.
+ */
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Entities;
+using Jotunn.Managers;
+
+namespace ForgeOfDestiny.Networking
+{
+    internal enum ForgeOperation : byte
+    {
+        Upgrade,
+        Restore
+    }
+
+    internal enum ForgeDecision : byte
+    {
+        Denied,
+        Approved,
+        SettingsChanged
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * Lists the ways a repair recipe can be chosen among several.
+ */
+namespace ForgeOfDestiny.Repairs
+{
+    internal enum RepairRecipeSelection
+    {
+        LowestTotal,
+        HighestTotal,
+        Alphabetical
+    }
+}

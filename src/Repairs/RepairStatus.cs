@@ -1,0 +1,18 @@
+/*
+ * Lists each status a repair attempt can report, from ready to in progress.
+ */
+using BepInEx.Configuration;
+
+namespace ForgeOfDestiny.Repairs
+{
+    internal enum RepairStatus
+    {
+        Ready,
+        Restored,
+        StationUnavailable,
+        InvalidItem,
+        NoPrice,
+        InsufficientMaterials,
+        InProgress
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Declares each reason an upgrade cost can or can't be paid, and the effect variants a forge can
+ * show.
+ */
+using BepInEx.Configuration;
+using Jotunn.Configs;
+using ForgeOfDestiny.Items;
+
+namespace ForgeOfDestiny.Upgrades
+{
+    internal enum UpgradeCostStatus { NotApplicable, InvalidSettings, UnknownBiome, StationUnavailable, NoPrice, NoTrophies, MissingPayment, Ready }
+    internal enum ForgeEffectVariant { None, GreenSuccess, GoldWard }
+}
