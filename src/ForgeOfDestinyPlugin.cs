@@ -87,9 +87,9 @@ namespace ForgeOfDestiny
                 // A window failure is only logged; patches and networking stay active.
                 try
                 {
-                    _ = gameObject.AddComponent<RepairWindow>()
+                    gameObject.AddComponent<RepairWindow>()
                         .Initialize(new RepairService(repairCalculator));
-                    _ = gameObject.AddComponent<UpgradeCostWindow>().Initialize(
+                    gameObject.AddComponent<UpgradeCostWindow>().Initialize(
                         payment,
                         UpgradeSelectionPatch.Selection);
                 }

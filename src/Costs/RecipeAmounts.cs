@@ -30,7 +30,7 @@ namespace ForgeOfDestiny.Costs
             return result;
          }
 
-        internal static MaterialAmount[] Price(IEnumerable<MaterialAmount> ingredients, decimal percent) => Price(ingredients.Select(material => (material.PrefabName, material.DisplayName, (long)material.Amount)), percent);
+        internal static MaterialAmount[] Price(this IEnumerable<MaterialAmount> ingredients, decimal percent) => Price(ingredients.Select(material => (material.PrefabName, material.DisplayName, (long)material.Amount)), percent);
         internal static MaterialAmount[] Price(IEnumerable<(string PrefabName, string DisplayName, long Amount)> ingredients, decimal percent)
         {
             if (percent == 0M) return Array.Empty<MaterialAmount>();

@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 using BepInEx.Configuration;
 using ForgeOfDestiny.Items;
+using ForgeOfDestiny.Networking;
 
 namespace ForgeOfDestiny.Drops
 {

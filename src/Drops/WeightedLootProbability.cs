@@ -11,7 +11,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using ForgeOfDestiny.Drops;
 

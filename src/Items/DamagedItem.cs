@@ -11,7 +11,7 @@ internal static class DamagedItem
     /// <summary>
     /// Only the key's presence counts; its value is ignored.
     /// </summary>
-    internal static bool IsMarked(ItemDrop.ItemData? item) =>
+    internal static bool IsMarked(this ItemDrop.ItemData? item) =>
         item?.m_customData?.ContainsKey(MarkerKey) == true;
 
     internal static string Localize(string english, string polish) =>

@@ -173,10 +173,10 @@ namespace ForgeOfDestiny.Items
 
         private static void OutlineEngravings(Color32[] pixels, int width, WardIconFinish finish)
         {
-            var outline = finish == WardIconFinish.Bronze
+            Color outline = finish == WardIconFinish.Bronze
                 ? (Color)new Color32(255, 232, 153, 255) // Light gold.
                 : new Color32(255, 246, 202, 255);
-            var condensedInk = finish == WardIconFinish.Bronze
+            Color condensedInk = finish == WardIconFinish.Bronze
                 ? (Color)new Color32(67, 40, 25, 255) // Warm dark bronze.
                 : new Color32(72, 24, 21, 255);
             // All weights come from a first pass over the untouched pixels, so recolouring in the

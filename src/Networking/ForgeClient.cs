@@ -66,7 +66,7 @@ internal static class ForgeClient
             !player.GetInventory().ContainsItem(item) ||
             (!Costs.ForgeCosts.AreWaived(player) &&
                 !player.HaveRequirements(recipe, false, item.m_quality + 1)) ||
-            !payment.TryPrepare(player, item, recipe, out _, unlimited: false))
+            !payment.TryPrepare(player, item, recipe, out _, consumeAttempt: false))
         {
             payment.Cancel();
             return;

@@ -53,7 +53,7 @@ internal static class ForgeNetwork
     {
         if (IsRemote &&
             args.InitialSynchronization &&
-            args.UpdatedPluginGUIDs.Contains(ForgeOfDestiny.PluginGuid))
+            args.UpdatedPluginGUIDs.Contains(ForgeOfDestinyPlugin.PluginGuid))
         {
             // Only the first synchronization that includes this plugin marks the session as
             // synced.

@@ -4,7 +4,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Entities;
 using Jotunn.Managers;
 
 namespace ForgeOfDestiny.Networking

@@ -3,11 +3,10 @@
  * show.
  */
 using BepInEx.Configuration;
-using Jotunn.Configs;
 using ForgeOfDestiny.Items;
 
 namespace ForgeOfDestiny.Upgrades
 {
-    internal enum UpgradeCostStatus { NotApplicable, InvalidSettings, UnknownBiome, StationUnavailable, NoPrice, NoTrophies, MissingPayment, Ready }
+    internal enum UpgradeCostStatus { Free, InvalidSettings, UnknownBiome, StationUnavailable, NoPrice, NoTrophies, MissingPayment, Ready }
     internal enum ForgeEffectVariant { None, GreenSuccess, GoldWard }
 }

@@ -27,7 +27,7 @@ internal sealed class UpgradeAttemptPayment
         // Without a snapshot, nothing is charged and the result is Regular.
         if (payment == null) return UpgradeSettlement.Regular;
         var inventory = player.GetInventory();
-        var warded = outcome == UpgradeOutcome.Unchanged && payment.Wards.Count > 0;
+        var warded = outcome == UpgradeOutcome.Failure && payment.Wards.Count > 0;
         var charges = warded ? payment.Wards : payment.Materials;
         // Each charge must still be in the inventory, have at least its amount in its stack, and
         // not be marked by DamagedItem.

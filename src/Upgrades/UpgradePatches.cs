@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
+using ForgeOfDestiny.Items;
 using ForgeOfDestiny.Networking;
 using ForgeOfDestiny.Repairs;
 using HarmonyLib;
