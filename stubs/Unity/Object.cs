@@ -27,6 +27,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            Host.Objects.Where(item => item.activeInHierarchy).SelectMany(item => item.Components.OfType<T>()).ToArray();
+
         public static void Destroy(Object target)
         {
             if (!target) return;
