@@ -240,7 +240,9 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => Children[index];
 
-        public Transform Find(string name) => Children.FirstOrDefault(child => child.name == name);
+        /// <summary>A direct child by name, or a path of names separated by slashes.</summary>
+        public Transform Find(string name) => name.Split('/').Aggregate(this,
+            (node, part) => node?.Children.FirstOrDefault(child => child.name == part));
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
