@@ -34,16 +34,17 @@ public sealed class World
         return Chainloader.LoadPlugin(typeof(ForgeOfDestinyPlugin));
     }
 
-    /// <summary>Starts a world as the game does: network, prefab registries, the forge, the player and the screen.</summary>
-    public static World Build(bool server = true, bool dedicated = false, long session = 1)
+    /// <summary>
+    /// Starts a world as the game does: network (a single player server unless the caller sets it
+    /// up otherwise), prefab registries, the forge, and but on a dedicated server the player and the screen.
+    /// </summary>
+    public static World Build(System.Action<ZNet> network = null)
     {
         Localization.instance.SetupLanguage("English");
         var world = new World();
         world.Prefabs.SetActive(false);
         world.Net = Inactive<ZNet>("ZNet");
-        world.Net.m_isServer = server;
-        world.Net.m_isDedicated = dedicated;
-        world.Net.m_sessionID = session;
+        network?.Invoke(world.Net);
         world.Net.gameObject.SetActive(true);
         world.Zones = new GameObject("ZoneSystem").AddComponent<ZoneSystem>();
         world.ObjectDB = Inactive<ObjectDB>("ObjectDB");
@@ -63,6 +64,7 @@ public sealed class World
         world.Recipe(world.Item("ArmorIronChest", "Iron chest", ItemType.Chest, quality: 30), "Upgrader2Armor");
 
         GameObject forge = world.Prefab("forge");
+        forge.GetComponent<ZNetView>().m_placedID = new ZDOID(0, 1);
         CraftingStation station = forge.AddComponent<CraftingStation>();
         station.m_name = "$piece_forge";
         station.m_upgrader = true;
@@ -74,6 +76,7 @@ public sealed class World
         world.ObjectDB.gameObject.SetActive(true);
         world.Scene.gameObject.SetActive(true);
         world.Forge = Object.Instantiate(station, new Vector3(1f, 0f, 0f), Quaternion.identity);
+        if (world.Net.IsDedicated()) return world;
         world.Player = Inactive<Player>("Player");
         world.Player.gameObject.AddComponent<ZNetView>();
         world.Player.gameObject.SetActive(true);
@@ -176,6 +179,17 @@ public sealed class World
     public static void Frames(int count, float seconds = 0.1f)
     {
         for (int frame = 0; frame < count; frame++) Host.RunFrame(seconds);
+    }
+
+    /// <summary>Runs frames, a few milliseconds apart so the network can answer, until done or out of frames.</summary>
+    public static bool FramesUntil(System.Func<bool> done, int count = 300)
+    {
+        for (int frame = 0; frame < count && !done(); frame++)
+        {
+            Host.RunFrame(0.1f);
+            System.Threading.Thread.Sleep(5);
+        }
+        return done();
     }
 
     /// <summary>At the forge: opens the screen, selects the item on the upgrade tab and presses craft.</summary>

@@ -26,6 +26,8 @@ internal sealed class Session : IDisposable
     internal Session(bool world = true, bool headless = false, string settings = null)
     {
         Console.SetOut(_log);
+        // The game loads a plug-in once a process; each session starts with its settings registry empty.
+        ((System.Collections.IList)typeof(Networking.ForgeSettings).GetField("Gameplay", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         if (settings != null)
         {
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
