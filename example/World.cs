@@ -170,11 +170,8 @@ public sealed class World
     }
 
     /// <summary>Puts items into the player's inventory, as picking them up would.</summary>
-    public ItemDrop.ItemData Give(string prefab, int stack = 1, int quality = 1)
-    {
-        ItemDrop.ItemData item = Player.GetInventory().AddItem(prefab, stack, quality, 0, 0, "", new Vector2i(-1, -1), false, true, true);
-        return item;
-    }
+    public ItemDrop.ItemData Give(string prefab, int stack = 1, int quality = 1) =>
+        Player.GetInventory().AddItem(prefab, stack, quality, 0, 0, "", new Vector2i(-1, -1), false, true, true);
 
     public static void Frames(int count, float seconds = 0.1f)
     {

@@ -71,7 +71,7 @@ namespace UnityEngine
 
         private static GameObject Clone(GameObject source, Transform parent, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(map.Count == 0 ? source.name + "(Clone)" : source.name, false);
+            var copy = new GameObject(map.Count == 0 ? source.name + "(Clone)" : source.name, (Transform)null);
             map[source] = copy;
             copy.SetActiveQuietly(source.activeSelf);
             foreach (Component component in source.Components)
@@ -93,17 +93,18 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
-        public GameObject(string name, params Type[] components) : this(name, true)
+        public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform())
         {
-            transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
-            transform.Attach(this);
             foreach (Type type in components.Where(type => !typeof(Transform).IsAssignableFrom(type))) AddComponent(type);
         }
 
-        internal GameObject(string name, bool withTransform)
+        /// <summary>A copy passes no transform: its transform comes with its copied components.</summary>
+        internal GameObject(string name, Transform transform)
         {
             this.name = name;
             Host.Objects.Add(this);
+            this.transform = transform;
+            transform?.Attach(this);
         }
 
         public Transform transform { get; internal set; }

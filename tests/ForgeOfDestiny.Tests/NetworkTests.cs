@@ -123,9 +123,12 @@ public class NetworkTests
 
         FieldInfo sequence = typeof(ForgeClient).GetField("_sequence", BindingFlags.NonPublic | BindingFlags.Static);
         sequence.SetValue(null, (long)sequence.GetValue(null) - 1);
+        session.Player.m_messages.Clear();
         session.World.PressUpgrade(Sword(session));
-        World.Frames(120);
-        Assert.Equal("The forge request timed out.", session.Player.m_messages.Last());
+        World.FramesUntil(() => false, 60);
+        Assert.Empty(session.Player.m_messages);
+        World.Frames(90);
+        Assert.Equal("The forge request timed out.", session.Player.m_messages.Single());
         Assert.Equal((4, 40, 2), (Sword(session).m_quality, session.Inventory.CountItems("Iron"), session.Inventory.CountItems("Battle idol 2")));
     }
 }
