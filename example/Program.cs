@@ -1,8 +1,8 @@
 /*
  * Starts the plug-in in the stand-in host. With no argument it builds a small world, upgrades an
  * iron sword and restores a damaged chest piece at the forge through the crafting panel and
- * prints what happened; "headless" starts
- * it as a dedicated server starts it, with no graphics device. "server <port> [address]" runs a
+ * prints what happened; "headless" starts it as a dedicated server starts it, with no graphics
+ * device. "server <port> [address]" runs a
  * headless dedicated server for two minutes at most; "client <port> [address]" joins it as a
  * player at the forge, upgrades and restores an item through the panel and prints what happened.
  */
