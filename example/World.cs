@@ -178,13 +178,13 @@ public sealed class World
         for (int frame = 0; frame < count; frame++) Host.RunFrame(seconds);
     }
 
-    /// <summary>Runs frames, a few milliseconds apart so the network can answer, until done or out of frames.</summary>
+    /// <summary>Runs frames, ten milliseconds apart so the network can answer, until done or out of frames.</summary>
     public static bool FramesUntil(System.Func<bool> done, int count = 300)
     {
         for (int frame = 0; frame < count && !done(); frame++)
         {
             Host.RunFrame(0.1f);
-            System.Threading.Thread.Sleep(5);
+            System.Threading.Thread.Sleep(10);
         }
         return done();
     }
