@@ -36,7 +36,7 @@ public sealed class World
 
     /// <summary>
     /// Starts a world as the game does: network (a single player server unless the caller sets it
-    /// up otherwise), prefab registries, the forge, and but on a dedicated server the player and the screen.
+    /// up otherwise), prefab registries, the forge and, except on a dedicated server, the player and the screen.
     /// </summary>
     public static World Build(System.Action<ZNet> network = null)
     {

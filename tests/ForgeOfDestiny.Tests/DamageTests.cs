@@ -112,14 +112,6 @@ public class DamageTests
         Assert.Equal((1, 9), (session.Player.m_currentAttack.m_projectiles, arrows.m_stack));
     }
 
-    private static string[] Slot(InventoryGui gui, int index)
-    {
-        Transform slot = gui.m_recipeRequirementList[index].transform;
-        return slot.Find("res_icon").gameObject.activeSelf
-            ? new[] { slot.Find("res_name").GetComponent<TMP_Text>().text, slot.Find("res_amount").GetComponent<TMP_Text>().text, slot.GetComponent<UITooltip>().m_text }
-            : new string[0];
-    }
-
     private static Button RepairTab(InventoryGui gui) => gui.m_tabUpgrade.transform.parent.Find("ForgeOfDestiny.RepairTab").GetComponent<Button>();
 
     [Fact]
@@ -145,9 +137,9 @@ public class DamageTests
         World.Frames(1);
         Assert.Equal(sword, gui.m_availableRecipes.Single().ItemData);
         // 2% of the iron of levels 1 to 4 (20 + 10 + 10 + 10) and of the wood (4), each rounded up.
-        Assert.Equal(new[] { "Iron", "1", "Iron\n0 / 1" }, Slot(gui, 0));
-        Assert.Equal(new[] { "Wood", "1", "Wood\n0 / 1" }, Slot(gui, 1));
-        Assert.Empty(Slot(gui, 2));
+        Assert.Equal(new[] { "Iron", "1", "Iron\n0 / 1" }, Session.Slot(gui, 0));
+        Assert.Equal(new[] { "Wood", "1", "Wood\n0 / 1" }, Session.Slot(gui, 1));
+        Assert.Empty(Session.Slot(gui, 2));
         Assert.False(gui.m_craftButton.interactable);
         gui.m_craftButton.onClick.Invoke();
         Assert.Equal("Missing materials.", session.Player.m_messages.Last());
@@ -170,11 +162,11 @@ public class DamageTests
         Assert.False(RepairWindow.IsRepairTab(gui));
         tab.onClick.Invoke();
         World.Frames(1);
-        Assert.Equal(new[] { "Hammer", "Iron", "Draugr trophy", "Leech trophy" }, Enumerable.Range(0, 4).Select(index => Slot(gui, index)[0]));
+        Assert.Equal(new[] { "Hammer", "Iron", "Draugr trophy", "Leech trophy" }, Enumerable.Range(0, 4).Select(index => Session.Slot(gui, index)[0]));
         Button page = gui.m_recipeRequirementList[3].transform.Find("ForgeOfDestiny.NextCostPage").GetComponent<Button>();
         page.onClick.Invoke();
         World.Frames(1);
-        Assert.Equal("Wood", Slot(gui, 0)[0]);
+        Assert.Equal("Wood", Session.Slot(gui, 0)[0]);
         gui.Hide();
         Assert.False(RepairWindow.IsRepairTab(gui));
     }

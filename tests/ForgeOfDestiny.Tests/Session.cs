@@ -49,6 +49,15 @@ internal sealed class Session : IDisposable
         Plugin.Config.Reload();
     }
 
+    /// <summary>A requirement slot as shown: name, amount and tooltip, or nothing when it is hidden.</summary>
+    internal static string[] Slot(InventoryGui gui, int index)
+    {
+        Transform slot = gui.m_recipeRequirementList[index].transform;
+        return slot.Find("res_icon").gameObject.activeSelf
+            ? new[] { slot.Find("res_name").GetComponent<TMPro.TMP_Text>().text, slot.Find("res_amount").GetComponent<TMPro.TMP_Text>().text, slot.GetComponent<UITooltip>().m_text }
+            : new string[0];
+    }
+
     public void Dispose()
     {
         if (Plugin) UnityEngine.Object.Destroy(Plugin.gameObject);

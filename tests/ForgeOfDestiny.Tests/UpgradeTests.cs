@@ -79,7 +79,6 @@ public class UpgradeTests
         Assert.Equal(5, sword.m_quality);
         Assert.Equal((30, 1, 0), Stock(session));
 
-        session.World.Zones = null;
         Object.Destroy(ZoneSystem.instance);
         session.Player.m_noCostCheat = true;
         Upgrade(session, sword);
@@ -162,14 +161,6 @@ public class UpgradeTests
         Assert.Equal("This item has reached the forge's level limit.", session.World.Gui.m_craftButton.GetComponent<UITooltip>().m_text);
     }
 
-    private static string[] Slot(InventoryGui gui, int index)
-    {
-        Transform slot = gui.m_recipeRequirementList[index].transform;
-        return slot.Find("res_icon").gameObject.activeSelf
-            ? new[] { slot.Find("res_name").GetComponent<TMP_Text>().text, slot.Find("res_amount").GetComponent<TMP_Text>().text, slot.GetComponent<UITooltip>().m_text }
-            : new string[0];
-    }
-
     [Fact]
     public void TheCostWindowShowsMaterialsExtrasTrophiesPagesAndTheLock()
     {
@@ -181,11 +172,11 @@ public class UpgradeTests
         InventoryGui gui = session.World.Gui;
         gui.Show();
         World.Frames(2);
-        Assert.Equal(new[] { "Battle idol 2", "1", "Battle idol 2\n2 / 1" }, Slot(gui, 0));
-        Assert.Equal(new[] { "Hammer", "1", "Hammer\n0 / 1" }, Slot(gui, 1));
-        Assert.Equal(new[] { "Iron", "2", "Iron\n40 / 2" }, Slot(gui, 2));
-        Assert.Equal("Trophies", Slot(gui, 3)[0]);
-        Assert.StartsWith("Trophies · Swamp\n1 / 1\n", Slot(gui, 3)[2]);
+        Assert.Equal(new[] { "Battle idol 2", "1", "Battle idol 2\n2 / 1" }, Session.Slot(gui, 0));
+        Assert.Equal(new[] { "Hammer", "1", "Hammer\n0 / 1" }, Session.Slot(gui, 1));
+        Assert.Equal(new[] { "Iron", "2", "Iron\n40 / 2" }, Session.Slot(gui, 2));
+        Assert.Equal("Trophies", Session.Slot(gui, 3)[0]);
+        Assert.StartsWith("Trophies · Swamp\n1 / 1\n", Session.Slot(gui, 3)[2]);
         Button page = gui.m_recipeRequirementList[2].transform.Find("ForgeOfDestiny.NextCostPage").GetComponent<Button>();
         Assert.Equal("1/2 ›", page.GetComponentInChildren<TMP_Text>().text);
         Assert.False(gui.m_craftButton.interactable);
@@ -193,8 +184,8 @@ public class UpgradeTests
 
         page.onClick.Invoke();
         World.Frames(1);
-        Assert.Equal(new[] { "Wood", "1", "Wood\n0 / 1" }, Slot(gui, 1));
-        Assert.Empty(Slot(gui, 2));
+        Assert.Equal(new[] { "Wood", "1", "Wood\n0 / 1" }, Session.Slot(gui, 1));
+        Assert.Empty(Session.Slot(gui, 2));
         Assert.Equal("2/2 ›", page.GetComponentInChildren<TMP_Text>().text);
     }
 
