@@ -128,7 +128,10 @@ public sealed class World
         idol.AddComponent<MeshRenderer>().sharedMaterials = new[] { glow };
     }
 
-    /// <summary>A recipe at the forge: iron each level, wood to craft, and one idol per upgrade.</summary>
+    /// <summary>
+    /// A recipe at the forge: iron each level, wood to craft, and one idol per upgrade. The forge, an
+    /// upgrader station, charges only the idol; the plug-in adds a share of the iron and trophies.
+    /// </summary>
     public Recipe Recipe(GameObject item, string idol)
     {
         Recipe recipe = ScriptableObject.CreateInstance<Recipe>();

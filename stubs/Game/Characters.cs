@@ -1,8 +1,10 @@
 /*
  * Stand-in for the game's characters (global namespace): characters, humanoids with an inventory
  * and equipment slots and a simple attack, the local player with its crafting station, messages
- * (the last ones kept so a run can read what the player was shown), requirements, the no-cost
- * cheat and the upgrade roll, plus the game's world level, resource rate and cheat flags.
+ * (the last ones kept so a run can read what the player was shown), requirements (at an upgrader
+ * station only the upgrader resources are charged), the no-cost cheat (which the no-workbench
+ * world key also grants) and the upgrade roll, plus the game's world level, resource rate and
+ * cheat flags.
  * Written from what the plug-in calls; the game itself is not rebuilt.
  */
 using System.Collections.Generic;
@@ -145,7 +147,8 @@ public class Player : Humanoid
 
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
-    public bool NoCostCheat() => m_noCostCheat;
+    /// <summary>The no-cost cheat, which the no-workbench world key also grants.</summary>
+    public bool NoCostCheat() => m_noCostCheat || ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoWorkbench);
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
@@ -155,13 +158,17 @@ public class Player : Humanoid
     /// <summary>The forge's roll for an upgrade: uniform in [0, 1), compared with the item's upgrade chance.</summary>
     public float GetItemUpgradeChance(int itemHash) => Random.value;
 
+    /// <summary>What a recipe charges here: at an upgrader station only its upgrader resources, elsewhere all of them.</summary>
+    internal Piece.Requirement[] ChargedRequirements(Piece.Requirement[] requirements) =>
+        m_currentStation && m_currentStation.m_upgrader ? requirements.Where(requirement => requirement.m_upgraderResource).ToArray() : requirements;
+
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) =>
-        recipe.m_resources.All(requirement => !requirement.m_resItem ||
+        ChargedRequirements(recipe.m_resources).All(requirement => !requirement.m_resItem ||
             m_inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) >= requirement.GetAmount(qualityLevel) * amount);
 
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel)
     {
-        foreach (Piece.Requirement requirement in requirements.Where(requirement => requirement.m_resItem))
+        foreach (Piece.Requirement requirement in ChargedRequirements(requirements).Where(requirement => requirement.m_resItem))
             m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel));
     }
 

@@ -239,7 +239,7 @@ public class InventoryGui : MonoBehaviour
 
     public void SetupRequirementList(int quality, Player player, bool allowedQuality, int amount)
     {
-        Piece.Requirement[] requirements = m_selectedRecipe.Recipe.m_resources;
+        Piece.Requirement[] requirements = player.ChargedRequirements(m_selectedRecipe.Recipe.m_resources);
         for (int index = 0; index < m_recipeRequirementList.Length; index++)
         {
             Transform slot = m_recipeRequirementList[index].transform;

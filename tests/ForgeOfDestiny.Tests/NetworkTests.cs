@@ -94,7 +94,7 @@ public class NetworkTests
         Upgrade(session);
         bool damaged = sword.m_customData.ContainsKey("ForgeOfDestiny.Damaged");
         Assert.True(sword.m_quality == 5 && !damaged || sword.m_quality == 6 || sword.m_quality == 4 && damaged, $"{sword.m_quality} {damaged}");
-        Assert.Equal((28, 1, 1), (session.Inventory.CountItems("Iron"), session.Inventory.CountItems("Battle idol 2"), session.Inventory.CountItems("Draugr trophy")));
+        Assert.Equal((38, 1, 1), (session.Inventory.CountItems("Iron"), session.Inventory.CountItems("Battle idol 2"), session.Inventory.CountItems("Draugr trophy")));
 
         sword.m_customData["ForgeOfDestiny.Damaged"] = "true";
         session.World.Give("Wood", 1);

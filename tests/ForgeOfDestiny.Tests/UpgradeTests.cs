@@ -45,8 +45,8 @@ public class UpgradeTests
         ItemDrop.ItemData sword = Sword(session);
         Upgrade(session, sword);
         Assert.Equal(5, sword.m_quality);
-        // Native: 10 iron and the idol; extra: 15% of 10 iron rounded up, and one trophy.
-        Assert.Equal((28, 1, 1), Stock(session));
+        // Native at the forge: the idol; extra: 15% of 10 iron rounded up, and one trophy.
+        Assert.Equal((38, 1, 1), Stock(session));
     }
 
     [Fact]
@@ -77,13 +77,13 @@ public class UpgradeTests
         session.World.Zones.SetGlobalKey(GlobalKeys.NoWorkbench);
         Upgrade(session, sword);
         Assert.Equal(5, sword.m_quality);
-        Assert.Equal((30, 1, 0), Stock(session));
+        Assert.Equal((40, 2, 0), Stock(session));
 
         Object.Destroy(ZoneSystem.instance);
         session.Player.m_noCostCheat = true;
         Upgrade(session, sword);
         Assert.Equal(6, sword.m_quality);
-        Assert.Equal((30, 1, 0), Stock(session));
+        Assert.Equal((40, 2, 0), Stock(session));
     }
 
     [Fact]
@@ -94,7 +94,7 @@ public class UpgradeTests
         session.Set("UpgradeCosts", "LevelCosts", "3:1:10;5:2:50");
         Upgrade(session, sword);
         Assert.Equal(5, sword.m_quality);
-        Assert.Equal((25, 1, 1), Stock(session));
+        Assert.Equal((35, 1, 1), Stock(session));
     }
 
     [Fact]
@@ -133,7 +133,7 @@ public class UpgradeTests
         Assert.True(sword.m_customData.ContainsKey("ForgeOfDestiny.Damaged"));
         Assert.Equal((4, 0f, false), (sword.m_quality, sword.m_durability, session.Player.IsItemEquiped(sword)));
         Assert.Equal("The upgrade damaged the item (Iron sword).", session.Player.m_messages.Last());
-        Assert.Equal((28, 1, 1), Stock(session));
+        Assert.Equal((38, 1, 1), Stock(session));
     }
 
     [Fact]

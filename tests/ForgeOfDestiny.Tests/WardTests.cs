@@ -156,7 +156,7 @@ public class WardTests
         world.PressUpgrade(sword);
         World.Frames(30);
         Assert.Equal(5, sword.m_quality);
-        Assert.Equal((1, 28, 1), (session.Inventory.CountItems("$fod_ward_2"), session.Inventory.CountItems("Iron"), session.Inventory.CountItems("Battle idol 2")));
+        Assert.Equal((1, 38, 1), (session.Inventory.CountItems("$fod_ward_2"), session.Inventory.CountItems("Iron"), session.Inventory.CountItems("Battle idol 2")));
     }
 
     [Fact]
@@ -173,7 +173,7 @@ public class WardTests
         world.PressUpgrade(sword);
         World.Frames(30);
         Assert.True(sword.m_customData.ContainsKey("ForgeOfDestiny.Damaged"));
-        Assert.Equal((3, 28), (session.Inventory.CountItems("$fod_ward_2"), session.Inventory.CountItems("Iron")));
+        Assert.Equal((3, 38), (session.Inventory.CountItems("$fod_ward_2"), session.Inventory.CountItems("Iron")));
     }
 
     private static DropTable Table(string idol, int stackMin = 1, int stackMax = 1, bool dontScale = false) => new()
