@@ -113,7 +113,9 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float unscaledTime => time;
         public static float fixedTime => time;
-        public static float realtimeSinceStartup => time;
+        private static readonly DateTime Started = System.Diagnostics.Process.GetCurrentProcess().StartTime;
+        /// <summary>Real (wall-clock) seconds since the process started, untouched by frames and time scaling.</summary>
+        public static float realtimeSinceStartup => (float)(DateTime.Now - Started).TotalSeconds;
         public static float deltaTime { get; private set; } = 0.02f;
 
         internal static void Advance(float seconds)

@@ -124,10 +124,13 @@ public class NetworkTests
         FieldInfo sequence = typeof(ForgeClient).GetField("_sequence", BindingFlags.NonPublic | BindingFlags.Static);
         sequence.SetValue(null, (long)sequence.GetValue(null) - 1);
         session.Player.m_messages.Clear();
+        var clock = Stopwatch.StartNew();
         session.World.PressUpgrade(Sword(session));
         World.FramesUntil(() => false, 60);
         Assert.Empty(session.Player.m_messages);
-        World.Frames(90);
+        // The client gives up ten seconds of real time after the press, however many frames ran.
+        Assert.True(World.FramesUntil(() => session.Player.m_messages.Count > 0, 1500));
+        Assert.InRange(clock.Elapsed.TotalSeconds, 9.9, 20);
         Assert.Equal("The forge request timed out.", session.Player.m_messages.Single());
         Assert.Equal((4, 40, 2), (Sword(session).m_quality, session.Inventory.CountItems("Iron"), session.Inventory.CountItems("Battle idol 2")));
     }
