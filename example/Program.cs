@@ -43,7 +43,9 @@ world.Give("Iron", 40);
 world.Give("Upgrader2Weapon", 2);
 world.Give("TrophyDraugr", 2);
 world.PressUpgrade(sword);
-World.FramesUntil(() => world.Player.GetInventory().CountItems("Battle idol 2") < 2 || world.Player.m_messages.Count > 0, 100);
+// A client waits for the server's answer, or for its own timeout after ten seconds.
+int frames = mode == "client" ? int.MaxValue : 100;
+World.FramesUntil(() => world.Player.GetInventory().CountItems("Battle idol 2") < 2 || world.Player.m_messages.Count > 0, frames);
 World.Frames(2);
 Report("Iron sword", sword);
 
@@ -53,8 +55,9 @@ chest.m_durability = 0f;
 chest.m_customData["ForgeOfDestiny.Damaged"] = "true";
 world.Gui.m_tabUpgrade.transform.parent.Find("ForgeOfDestiny.RepairTab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
 World.Frames(1);
+world.Select(chest);
 world.Gui.m_craftButton.onClick.Invoke();
-World.FramesUntil(() => !chest.m_customData.ContainsKey("ForgeOfDestiny.Damaged") || world.Player.m_messages.Count > 0, 100);
+World.FramesUntil(() => !chest.m_customData.ContainsKey("ForgeOfDestiny.Damaged") || world.Player.m_messages.Count > 0, frames);
 Report("Iron chest", chest);
 
 void Report(string name, ItemDrop.ItemData item)

@@ -197,8 +197,14 @@ public sealed class World
     {
         if (!InventoryGui.IsVisible()) Gui.Show();
         Gui.OnTabUpgradePressed();
+        Select(item);
+        Gui.m_craftButton.onClick.Invoke();
+    }
+
+    /// <summary>Clicks the item's entry in the open tab's list.</summary>
+    public void Select(ItemDrop.ItemData item)
+    {
         Gui.m_availableRecipes.Find(entry => entry.ItemData == item).InterfaceElement.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Frames(1);
-        Gui.m_craftButton.onClick.Invoke();
     }
 }
