@@ -82,6 +82,8 @@ public class WardTests
             Color32 gold = Pixel(database.GetItemPrefab("FOD_WardIdolIron"));
             Assert.True(gold.r > gold.g && gold.g > gold.b, $"{gold.r} {gold.g} {gold.b}");
             Assert.NotEqual(Pixel(database.GetItemPrefab("Upgrader2Armor")).r, Pixel(database.GetItemPrefab("FOD_WardIdolBronze")).r);
+            Color32 cream = Pixel(database.GetItemPrefab("FOD_WardIdolBloodgold"));
+            Assert.Equal((241, 233, 191), (cream.r, cream.g, cream.b));
             Sprite supplied = database.GetItemPrefab("FOD_WardIdolSilver").GetComponent<ItemDrop>().m_itemData.GetIcon();
             Assert.Equal((2, 1, (byte)255), (supplied.texture.width, supplied.texture.height, supplied.texture.GetPixels32()[0].r));
             Assert.Contains("Could not load ward icon / nie udało się wczytać ikony: ", session.Log);
