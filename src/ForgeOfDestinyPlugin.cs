@@ -16,8 +16,6 @@ using HarmonyLib;
 using Jotunn.Utils;
 using System;
 using System.IO;
-using System.Reflection;
-using UnityEngine;
 
 namespace ForgeOfDestiny
 {

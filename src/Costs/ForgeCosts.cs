@@ -1,8 +1,6 @@
 /*
  * Costs are waived by the player's no-cost cheat or by the world global key cast from 25.
  */
-using ForgeOfDestiny.Upgrades;
-
 namespace ForgeOfDestiny.Costs
 {
     internal static class ForgeCosts

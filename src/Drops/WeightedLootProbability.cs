@@ -8,11 +8,6 @@
  */
 using System;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Managers;
-using ForgeOfDestiny.Drops;
 
 namespace ForgeOfDestiny.Drops
 {

@@ -3,7 +3,6 @@
  * one helper.
  */
 using HarmonyLib;
-using ForgeOfDestiny.Items;
 
 namespace ForgeOfDestiny.Equipment
 {

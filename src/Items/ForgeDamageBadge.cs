@@ -4,7 +4,6 @@
  * element to Set, which builds the badge once under that element and afterwards only shows or
  * hides it.
  */
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using ForgeOfDestiny.UI;

@@ -1,9 +1,6 @@
 /*
  * Lists the three finishes a ward icon can have.
  */
-using System.Collections.Concurrent;
-using UnityEngine;
-
 namespace ForgeOfDestiny.Items
 {
     internal enum WardIconFinish

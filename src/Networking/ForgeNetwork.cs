@@ -4,8 +4,6 @@
  * server, or the reply handler on a client's link to the server. Stop and ZNet teardown clear the
  * sync state and cancel any pending request.
  */
-using System;
-
 using HarmonyLib;
 
 using Jotunn.Managers;

@@ -1,11 +1,6 @@
 /*
  * Defines byte-sized codes for the two forge operations and for the three answers a host can give.
  */
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Managers;
-
 namespace ForgeOfDestiny.Networking
 {
     internal enum ForgeOperation : byte

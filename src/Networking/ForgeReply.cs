@@ -3,8 +3,6 @@
  * approved upgrades, the rolled outcome and roll. The defaults give Failure and 0 when there is no
  * roll.
  */
-using Upgrades = ForgeOfDestiny.Upgrades;
-
 namespace ForgeOfDestiny.Networking;
 
 internal readonly struct ForgeReply

@@ -12,7 +12,6 @@ using System.Linq;
 using BepInEx.Configuration;
 using ForgeOfDestiny.Costs;
 using ForgeOfDestiny.Networking;
-using HarmonyLib;
 using static ForgeOfDestiny.Costs.ItemRecipes;
 
 namespace ForgeOfDestiny.Repairs;

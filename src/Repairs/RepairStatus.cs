@@ -1,8 +1,6 @@
 /*
  * Lists each status a repair attempt can report, from ready to in progress.
  */
-using BepInEx.Configuration;
-
 namespace ForgeOfDestiny.Repairs
 {
     internal enum RepairStatus

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using ForgeOfDestiny.Networking;
-using ForgeOfDestiny.Upgrades;
 using HarmonyLib;
 
 namespace ForgeOfDestiny.Repairs

@@ -5,9 +5,6 @@
  * elements. ForgeRequirementPager.GetOffset returns the index of the first material on the current
  * page and keeps a next-page button on one chosen slot.
  */
-using ForgeOfDestiny.Costs;
-using static ForgeOfDestiny.Costs.ItemRecipes;
-
 namespace ForgeOfDestiny.UI;
 
 internal static class ForgeRequirements

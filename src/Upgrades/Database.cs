@@ -2,9 +2,6 @@
  * Declares each reason an upgrade cost can or can't be paid, and the effect variants a forge can
  * show.
  */
-using BepInEx.Configuration;
-using ForgeOfDestiny.Items;
-
 namespace ForgeOfDestiny.Upgrades
 {
     internal enum UpgradeCostStatus { Free, InvalidSettings, UnknownBiome, StationUnavailable, NoPrice, NoTrophies, MissingPayment, Ready }

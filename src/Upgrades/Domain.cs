@@ -1,11 +1,6 @@
 /*
  * Declares an upgrade's three outcomes and the three ways its cost settles.
  */
-using Jotunn.Managers;
-using HarmonyLib;
-using BepInEx.Configuration;
-using UnityEngine;
-
 namespace ForgeOfDestiny.Upgrades
 {
  internal enum UpgradeOutcome { Failure, Success, DoubleSuccess }

@@ -9,7 +9,6 @@
 namespace ForgeOfDestiny.Upgrades;
 
 using System.Collections.Generic;
-using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using static ForgeOfDestiny.Networking.ForgeSettings;

@@ -15,8 +15,6 @@ using ForgeOfDestiny.Repairs;
 using ForgeOfDestiny.UI;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace ForgeOfDestiny.Upgrades;
 

@@ -6,7 +6,6 @@ using BepInEx.Configuration;
 using ForgeOfDestiny.Equipment;
 using ForgeOfDestiny.Items;
 using ForgeOfDestiny.Networking;
-using UnityEngine;
 
 namespace ForgeOfDestiny.Upgrades;
 

@@ -7,17 +7,11 @@
  * a headless instance.
  */
 using System;
-using System.Linq;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Configuration;
 using ForgeOfDestiny.Items;
 using ForgeOfDestiny.Networking;
 using ForgeOfDestiny.Repairs;
 using HarmonyLib;
-using Jotunn.Utils;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace ForgeOfDestiny.Upgrades
 {

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using ForgeOfDestiny.Costs;
-using UnityEngine;                        
 
 namespace ForgeOfDestiny.Upgrades;
 

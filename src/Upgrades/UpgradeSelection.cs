@@ -3,9 +3,6 @@
  * current player, item and recipe before UseWard is read, and a change in any of them, in the
  * station or in the item's quality clears the choice.
  */
-using HarmonyLib;
-using static ForgeOfDestiny.Costs.ItemRecipes;
-
 namespace ForgeOfDestiny.Upgrades;
 
 /// <summary>Remembers which optional upgrade materials the player selected.</summary>
