@@ -24,7 +24,7 @@ namespace ForgeOfDestiny.Costs
             // The comparison is ordinal and order-sensitive after trimming and dropping blank
             // segments, so a trailing semicolon still matches but any changed level keeps the
             // player's string.
-            if (config.TryGetEntry(new ConfigDefinition("UpgradeCosts", "LevelCosts"), out ConfigEntry<string> levels) && levels.Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(level => level.Trim()).SequenceEqual(PreviousUpgradeDefaults.Split(';'), StringComparer.Ordinal)) levels.Value = "Automatic";
+            if (config.TryGetEntry(new ConfigDefinition("UpgradeCosts", "LevelCosts"), out ConfigEntry<string> levels) && levels.Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(level => level.Trim()).SequenceEqual(PreviousUpgradeDefaults.Split(';'), StringComparer.Ordinal)) levels.Value = Upgrades.UpgradeCostCalculator.Automatic;
             // The version is stored even when nothing matched, so later edits back to the old
             // values are left alone.
             version.Value = CurrentVersion;

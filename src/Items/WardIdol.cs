@@ -209,7 +209,7 @@ namespace ForgeOfDestiny.Items
                     : tier.EnglishName + ". Protects gear that uses a Battle Idol or a Protection Idol of the same tier.");
             }
             AddWord(localization, LegacyName, polish ? "Dawny Posążek Ocalenia" : "Legacy Ward Idol");
-            AddWord(localization, "fod_ward_idol_description", polish
+            AddWord(localization, LegacyName + "_description", polish
                 ? "Pamiątka ze starszej wersji kuźni. Do ochrony wybierz posążek właściwego tieru."
                 : "A relic from an earlier version of the forge. Use a Ward Idol of the required tier for protection.");
         }

@@ -55,7 +55,7 @@ namespace ForgeOfDestiny.Repairs
                     if (source.m_stack == 0) slots.Remove(source);
                 }
                 item.m_durability = max;
-                item.m_customData.Remove("ForgeOfDestiny.Damaged");
+                item.m_customData.Remove(DamagedItem.MarkerKey);
                 // Unequipping runs inside try so the Changed notification in finally fires even if
                 // it throws.
                 try

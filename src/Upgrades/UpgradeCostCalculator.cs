@@ -70,7 +70,7 @@ internal sealed class UpgradeCostCalculator
                 !int.TryParse(fields[1], out var trophies) || trophies < 0 ||
                 !decimal.TryParse(fields[2], NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowDecimalPoint,
                     CultureInfo.InvariantCulture, out var percent) ||
-                percent > 214748364700m || _levels.ContainsKey(level))
+                percent > int.MaxValue * 100m || _levels.ContainsKey(level))
             {
                 IsValid = false;
                 return;

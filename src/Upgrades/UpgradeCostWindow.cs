@@ -180,9 +180,9 @@ internal sealed class UpgradeCostWindow : MonoBehaviour
             return;
         }
         var quote = window._quote;
-        // No lock happens for the default status or a capped item. A Ready quote that still cannot
+        // No lock happens for a Free quote or a capped item. A Ready quote that still cannot
         // be paid is explained as MissingPayment.
-        if (quote.Status != default(UpgradeCostStatus) && !ForgeUpgradeRoll.IsCapped(player, item) && !window._canPay)
+        if (quote.Status != UpgradeCostStatus.Free && !ForgeUpgradeRoll.IsCapped(player, item) && !window._canPay)
         {
             gui.m_craftButton.interactable = false;
             gui.m_craftButton.GetComponent<UITooltip>().m_text =

@@ -46,7 +46,7 @@ internal static class UpgradeDamage
         // Zero durability and the custom-data flag mark the item, then DamagedEquipment.Remove
         // runs for the player.
         item.m_durability = 0;
-        item.m_customData["ForgeOfDestiny.Damaged"] = "true";
+        item.m_customData[DamagedItem.MarkerKey] = "true";
         DamagedEquipment.Remove(player, item);
         DamagedItem.Notify(player, item, "The upgrade damaged the item", "Próba ulepszenia uszkodziła przedmiot");
     }

@@ -35,17 +35,17 @@ namespace ForgeOfDestiny.Upgrades
         internal UpgradePayment(ConfigFile config)
         {
             _biomes = new UpgradeBiomeMap(config);
-            var costs = ForgeSettings.Bind(config, "UpgradeCosts", "LevelCosts", "Automatic",
+            var costs = ForgeSettings.Bind(config, "UpgradeCosts", "LevelCosts", UpgradeCostCalculator.Automatic,
                 "Automatic uses the level, rate and trophy settings below. An optional level:trophies:percent table, separated by semicolons, overrides them. Automatic korzysta z poniższych ustawień. Opcjonalna tabela poziom:trofea:procent, rozdzielona średnikami, ma pierwszeństwo.");
-            var firstLevel = ForgeSettings.Bind(config, "UpgradeCosts", "FirstChargedLevel", 5,
+            var firstLevel = ForgeSettings.Bind(config, "UpgradeCosts", "FirstChargedLevel", UpgradeCostCalculator.DefaultFirstLevel,
                 new ConfigDescription("First target level with extra costs. Pierwszy poziom docelowy z dodatkowymi kosztami.", new AcceptableValueRange<int>(2, int.MaxValue)));
-            var materialPercent = ForgeSettings.Bind(config, "UpgradeCosts", "MaterialCostPercent", 15f,
+            var materialPercent = ForgeSettings.Bind(config, "UpgradeCosts", "MaterialCostPercent", UpgradeCostCalculator.DefaultMaterialPercent,
                 new ConfigDescription("Fixed percent of the native target level recipe. Stały procent natywnej receptury poziomu docelowego.", new AcceptableValueRange<float>(0f, 100f)));
-            var startingTrophies = ForgeSettings.Bind(config, "UpgradeCosts", "StartingTrophyCost", 1,
+            var startingTrophies = ForgeSettings.Bind(config, "UpgradeCosts", "StartingTrophyCost", UpgradeCostCalculator.DefaultStartingTrophies,
                 new ConfigDescription("Trophies required at the first charged level. Liczba trofeów przy pierwszym płatnym poziomie.", new AcceptableValueRange<int>(0, int.MaxValue)));
-            var trophyInterval = ForgeSettings.Bind(config, "UpgradeCosts", "TrophyIncreaseEveryLevels", 2,
+            var trophyInterval = ForgeSettings.Bind(config, "UpgradeCosts", "TrophyIncreaseEveryLevels", UpgradeCostCalculator.DefaultTrophyInterval,
                 new ConfigDescription("Number of levels between increases of one trophy. Liczba poziomów między podwyżkami o jedno trofeum.", new AcceptableValueRange<int>(1, int.MaxValue)));
-            var maxTrophies = ForgeSettings.Bind(config, "UpgradeCosts", "MaxTrophyCost", 10,
+            var maxTrophies = ForgeSettings.Bind(config, "UpgradeCosts", "MaxTrophyCost", UpgradeCostCalculator.DefaultMaxTrophies,
                 new ConfigDescription("Maximum trophy cost. Maksymalna liczba trofeów.", new AcceptableValueRange<int>(0, int.MaxValue)));
             // The local function reads every setting's current value at call time, so one rebuild
             // after any single change picks up all six values together.
