@@ -36,7 +36,7 @@ namespace ForgeOfDestiny.Drops
 
             // Pairs each entry with its item's prefab name once, for the name comparisons below.
             var rows = table.m_drops
-                .Select(entry => (entry.m_item ? ((UnityEngine.Object)entry.m_item).name : "", entry))
+                .Select(entry => (entry.m_item ? entry.m_item.name : "", entry))
                 .ToArray();
             foreach (var tier in WardIdol.Tiers)
             {

@@ -238,8 +238,7 @@ namespace ForgeOfDestiny.Items
             // Headless/Null has no texture creator.
             if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return null;
 
-            var fileName = prefab + ".png";
-            var source = System.IO.Path.Combine(_iconDirectory, fileName);
+            var source = System.IO.Path.Combine(_iconDirectory, prefab + ".png");
             return System.IO.File.Exists(source) ? TryLoad(source, prefab) : null;
         }
 

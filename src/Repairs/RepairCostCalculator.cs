@@ -46,11 +46,10 @@ internal sealed class RepairCostCalculator
 
     internal IReadOnlyList<MaterialAmount> Calculate(string targetPrefab, int quality)
     {
-        ObjectDB db = ObjectDB.instance;
         float basePercent = _basePercent.Value;
         // Rejects quality outside 1..65535, percents that are not positive (the negated comparison
         // also catches NaN) and percents above the upper bound.
-        if (!db || targetPrefab == null || quality is < 1 or > ushort.MaxValue ||
+        if (!ObjectDB.instance || targetPrefab == null || quality is < 1 or > ushort.MaxValue ||
             !(basePercent > 0f) || !(basePercent <= int.MaxValue * 100d)) return null;
 
         decimal percent = (decimal)basePercent;
@@ -63,10 +62,9 @@ internal sealed class RepairCostCalculator
                 .Select(name => name.Trim()),
             StringComparer.OrdinalIgnoreCase);
 
-        IEnumerable<Recipe> recipes = ForItem(targetPrefab);
         MaterialAmount[] best = null;
         long bestTotal = 0;
-        foreach (Recipe recipe in recipes)
+        foreach (Recipe recipe in ForItem(targetPrefab))
             foreach (MaterialAmount[] priced in PriceRecipe(recipe, exclusions, quality, percent))
             {
                 // Alphabetical returns the first priced list found, so the result depends on the

@@ -80,7 +80,7 @@ namespace ForgeOfDestiny.Upgrades
             var quote = new UpgradeQuote();
             // Returns the unmodified quote when the item is missing or damaged or the player is
             // not at an upgrading station, so none of the checks below apply.
-            if (item == null || !(bool)recipe || player?.GetCurrentCraftingStation()?.m_upgrader != true ||
+            if (item == null || !recipe || player?.GetCurrentCraftingStation()?.m_upgrader != true ||
                 DamagedItem.IsMarked(item))
                 return quote;
             // When costs are waived for this player, a preview charges nothing extra; HasValidCost
@@ -99,8 +99,7 @@ namespace ForgeOfDestiny.Upgrades
             }
             if (countInventory)
             {
-                var items = player.GetInventory().GetAllItems();
-                foreach (var stack in items)
+                foreach (var stack in player.GetInventory().GetAllItems())
                     if (EligibleStack(stack, item, quote))
                     {
                         var prefab = ItemRecipes.GetPrefabName(stack);
@@ -205,7 +204,7 @@ namespace ForgeOfDestiny.Upgrades
             var station = player?.GetCurrentCraftingStation();
             // Returns true for anything that is not a forge upgrade, so the native craft press
             // goes ahead unchanged.
-            if (item == null || !(bool)recipe || !(station?.m_upgrader == true)) return true;
+            if (item == null || !recipe || !(station?.m_upgrader == true)) return true;
             var level = item.m_quality + 1;
             var tier = useWard ? WardIdol.ForRecipe(recipe) : null;
             var wardAmount = useWard ? WardIdol.RequiredAmount : 0;
@@ -301,8 +300,7 @@ namespace ForgeOfDestiny.Upgrades
             // inventory may have changed since TryBegin.
             if (wardAmount > 0 && !CheckWardRequirements(player, recipe, level, ward, wardAmount)) return false;
             var attempt = new UpgradeAttemptPayment { Ward = ward };
-            var allItems = player.GetInventory().GetAllItems();
-            foreach (var stack in allItems)
+            foreach (var stack in player.GetInventory().GetAllItems())
             {
                 // Ward stacks are taken first, up to the required amount; for example, needing 3
                 // wards with stacks of 2 and 5 takes 2 from the first and 1 from the second. Once
