@@ -36,13 +36,13 @@ namespace ForgeOfDestiny.Drops
 
             // Pairs each entry with its item's prefab name once, for the name comparisons below.
             var rows = table.m_drops
-                .Select(entry => (entry.m_item ? entry.m_item.name : "", entry))
+                .Select(entry => (Name: entry.m_item ? entry.m_item.name : "", entry))
                 .ToArray();
             foreach (var tier in WardIdol.Tiers)
             {
                 // Tiers with neither idol in the table are skipped.
-                if (!rows.Any(row => row.Item1 == tier.BattleIdol ||
-                    row.Item1 == tier.ProtectionIdol))
+                if (!rows.Any(row => row.Name == tier.BattleIdol ||
+                    row.Name == tier.ProtectionIdol))
                     continue;
 
                 // Gives the share of stack sizes in the adjusted range that are at least 1.
@@ -66,8 +66,8 @@ namespace ForgeOfDestiny.Drops
                                 // For the target idol, scaled is 1 when the entry scales with the
                                 // rate. An unscaled entry uses its stack chance as the reduced
                                 // value instead. Every other entry gets 0 for both.
-                                var scaled = row.Item1 != prefab || row.entry.m_dontScale ? 0 : 1d;
-                                var reduced = row.Item1 == prefab && row.entry.m_dontScale
+                                var scaled = row.Name != prefab || row.entry.m_dontScale ? 0 : 1d;
+                                var reduced = row.Name == prefab && row.entry.m_dontScale
                                     ? UnscaledStackChance(row.entry.m_stackMin, row.entry.m_stackMax)
                                     : scaled;
                                 return ((double)row.entry.m_weight, reduced, scaled);
@@ -78,14 +78,14 @@ namespace ForgeOfDestiny.Drops
                     // Without a rate, each entry only states its weight and whether it is the
                     // target idol.
                     return WeightedLootProbability.Appearance(rows
-                        .Select(row => ((double)row.entry.m_weight, row.Item1 == prefab))
+                        .Select(row => ((double)row.entry.m_weight, row.Name == prefab))
                         .ToArray(), table.m_dropMin, table.m_dropMax, table.m_dropChance,
                         table.m_oneOfEach);
                 }
 
-                var wardAppearance = Appearance(tier.BattleIdol);
+                var battleAppearance = Appearance(tier.BattleIdol);
                 var protectionAppearance = Appearance(tier.ProtectionIdol);
-                var chance = WeightedLootProbability.WardChance(wardAppearance,
+                var chance = WeightedLootProbability.WardChance(battleAppearance,
                     protectionAppearance, multiplier);
                 // Only positive chances become bonuses, and each bonus uses the tier's own prefab.
                 if (chance > 0)

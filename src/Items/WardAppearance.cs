@@ -34,9 +34,9 @@ namespace ForgeOfDestiny.Items
         {
             // Tint only texture-owned engravings: their shared emission baseline cannot leak.
             var target = accent ?? GoldGlow;
-            foreach (var view in prefab.GetComponentsInChildren<MeshRenderer>(true))
+            foreach (var meshRenderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
             {
-                var materials = view.sharedMaterials;
+                var materials = meshRenderer.sharedMaterials;
                 var changed = false;
                 for (var index = 0; index < materials.Length; index++)
                 {
@@ -51,7 +51,7 @@ namespace ForgeOfDestiny.Items
                     materials[index] = material;
                     changed = true;
                 }
-                if (changed) view.sharedMaterials = materials;
+                if (changed) meshRenderer.sharedMaterials = materials;
             }
         }
 
@@ -66,7 +66,7 @@ namespace ForgeOfDestiny.Items
         {
             if (!source || source.packingRotation != SpritePackingRotation.None) return null;
             Texture2D snapshot = null;
-            RenderTexture page = null;
+            RenderTexture renderTarget = null;
             var previous = RenderTexture.active;
             var sRgbWrite = GL.sRGBWrite;
             try
@@ -76,14 +76,14 @@ namespace ForgeOfDestiny.Items
                 var height = (int)region.height;
                 var texture = source.texture;
                 var textureSize = new Vector2(texture.width, texture.height);
-                page = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+                renderTarget = RenderTexture.GetTemporary(width, height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
                 // sRGB writing is on only in a Linear colour space. The finally block restores it
                 // together with the active render target.
                 GL.sRGBWrite = QualitySettings.activeColorSpace == ColorSpace.Linear;
                 // Scale and offset give the sprite rectangle in UV units, so only that part of a
                 // shared atlas fills the target.
-                Graphics.Blit(texture, page, region.size / textureSize, region.position / textureSize);
-                RenderTexture.active = page;
+                Graphics.Blit(texture, renderTarget, region.size / textureSize, region.position / textureSize);
+                RenderTexture.active = renderTarget;
                 snapshot = new Texture2D(width, height, TextureFormat.RGBA32, false) { name = prefab };
                 snapshot.wrapMode = TextureWrapMode.Clamp;
                 snapshot.filterMode = source.texture.filterMode;
@@ -101,9 +101,9 @@ namespace ForgeOfDestiny.Items
                 // offset and dividing by the cropped size normalises it: pivot (32, 32), offset
                 // (4, 4) and a 56×56 region give (0.5, 0.5).
                 var pivot = (source.pivot - source.textureRectOffset) / region.size;
-                var sliced = Sprite.Create(snapshot, new Rect(0f, 0f, width, height), pivot, source.pixelsPerUnit);
-                sliced.name = prefab;
-                return sliced;
+                var sprite = Sprite.Create(snapshot, new Rect(0f, 0f, width, height), pivot, source.pixelsPerUnit);
+                sprite.name = prefab;
+                return sprite;
             }
             catch (Exception error)
             {
@@ -115,7 +115,7 @@ namespace ForgeOfDestiny.Items
             {
                 GL.sRGBWrite = sRgbWrite;
                 RenderTexture.active = previous;
-                if (page) RenderTexture.ReleaseTemporary(page);
+                if (renderTarget) RenderTexture.ReleaseTemporary(renderTarget);
             }
         }
 
@@ -166,9 +166,9 @@ namespace ForgeOfDestiny.Items
             if (!lowerEngravings || pixel.a == 0) return weight;
             var minimum = Math.Min(pixel.r, Math.Min(pixel.g, pixel.b));
             var maximum = Math.Max(pixel.r, Math.Max(pixel.g, pixel.b));
-            var lavenderCloak = Mathf.InverseLerp(153f, 219f, minimum)
+            var paleWeight = Mathf.InverseLerp(153f, 219f, minimum)
                 * (1f - Mathf.InverseLerp(46f, 82f, maximum - minimum));
-            return Mathf.Max(weight, lavenderCloak);
+            return Mathf.Max(weight, paleWeight);
         }
 
         private static void OutlineEngravings(Color32[] pixels, int width, WardIconFinish finish)
@@ -193,13 +193,13 @@ namespace ForgeOfDestiny.Items
                 var pixel = pixels[index];
                 if (pixel.a == 0) continue;
                 var column = index % width;
-                // North and south are the pixels left and right in the same row, and east and west
-                // are the rows below and above. Neighbours past an edge count as 0.
-                var north = column > 0 ? weights[index - 1] : 0f;
-                var south = column + 1 < width ? weights[index + 1] : 0f;
-                var east = index >= width ? weights[index - width] : 0f;
-                var west = index + width < pixels.Length ? weights[index + width] : 0f;
-                var surrounding = Mathf.Max(Mathf.Max(north, south), Mathf.Max(east, west));
+                // The four neighbours: left and right in the same row, and the pixels in the rows
+                // below and above. Neighbours past an edge count as 0.
+                var left = column > 0 ? weights[index - 1] : 0f;
+                var right = column + 1 < width ? weights[index + 1] : 0f;
+                var below = index >= width ? weights[index - width] : 0f;
+                var above = index + width < pixels.Length ? weights[index + width] : 0f;
+                var surrounding = Mathf.Max(Mathf.Max(left, right), Mathf.Max(below, above));
                 var core = weights[index];
                 // A pixel beside stronger engraving than its own gets dark ink, which fades for
                 // alpha below 210 and vanishes at 85. For example, a core of 0 next to a

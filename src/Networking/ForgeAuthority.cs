@@ -156,15 +156,15 @@ internal sealed class ForgeAuthority
     /// </summary>
     private static bool TryValidateStation(ZNetPeer sender, ZDOID station)
     {
-        ZDOMan mission = ZDOMan.instance;
+        ZDOMan zdoMan = ZDOMan.instance;
         ZNetScene scene = ZNetScene.instance;
-        if (station.IsNone() || sender.m_characterID.IsNone() || mission is null || !scene)
+        if (station.IsNone() || sender.m_characterID.IsNone() || zdoMan is null || !scene)
         {
             return false;
         }
 
-        ZDO? characterZdo = mission.GetZDO(sender.m_characterID);
-        ZDO? stationZdo = mission.GetZDO(station);
+        ZDO? characterZdo = zdoMan.GetZDO(sender.m_characterID);
+        ZDO? stationZdo = zdoMan.GetZDO(station);
         if (characterZdo is null ||
             characterZdo.GetOwner() != sender.m_uid ||
             stationZdo is null)

@@ -52,7 +52,7 @@ namespace ForgeOfDestiny.Repairs
             if (!forge || !gui.m_crafting.gameObject.activeInHierarchy)
             {
                 Close();
-                if (_open) _open.gameObject.SetActive(false);
+                if (_tabButton) _tabButton.gameObject.SetActive(false);
                 return;
             }
             if (_repairGui && (_repairGui != gui || _repairForge != forge))
@@ -62,10 +62,10 @@ namespace ForgeOfDestiny.Repairs
             }
             EnsureNativeTab(gui);
             var upgrade = (RectTransform)gui.m_tabUpgrade.transform;
-            ((RectTransform)_open.transform).anchoredPosition =
+            ((RectTransform)_tabButton.transform).anchoredPosition =
                 upgrade.anchoredPosition + new Vector2(upgrade.rect.width + 6, 0);
-            _open.gameObject.SetActive(gui.m_tabUpgrade.gameObject.activeSelf);
-            _open.interactable = !IsRepairTab(gui);
+            _tabButton.gameObject.SetActive(gui.m_tabUpgrade.gameObject.activeSelf);
+            _tabButton.interactable = !IsRepairTab(gui);
             // Keeps the upgrade tab clickable, so pressing it leaves repair mode through the
             // OnTabUpgradePressed hook.
             if (IsRepairTab(gui)) gui.m_tabUpgrade.interactable = true;
@@ -78,14 +78,14 @@ namespace ForgeOfDestiny.Repairs
         private void EnsureNativeTab(InventoryGui gui)
         {
             Button upgrade = gui.m_tabUpgrade;
-            if (_open && _open.transform.parent == upgrade.transform.parent) return;
-            if (_open) Destroy(_open.gameObject);
-            _open = Instantiate(upgrade, upgrade.transform.parent, false);
-            _open.name = "ForgeOfDestiny.RepairTab";
-            _open.onClick = new Button.ButtonClickedEvent();
-            _open.onClick.AddListener(() => Open(gui));
-            _open.interactable = true;
-            TMP_Text label = _open.GetComponentInChildren<TMP_Text>(true);
+            if (_tabButton && _tabButton.transform.parent == upgrade.transform.parent) return;
+            if (_tabButton) Destroy(_tabButton.gameObject);
+            _tabButton = Instantiate(upgrade, upgrade.transform.parent, false);
+            _tabButton.name = "ForgeOfDestiny.RepairTab";
+            _tabButton.onClick = new Button.ButtonClickedEvent();
+            _tabButton.onClick.AddListener(() => Open(gui));
+            _tabButton.interactable = true;
+            TMP_Text label = _tabButton.GetComponentInChildren<TMP_Text>(true);
             if (label is not null)
                 label.text = DamagedItem.Localize("Repair", "Napraw");
         }
@@ -108,7 +108,7 @@ namespace ForgeOfDestiny.Repairs
             UpgradeSelectionPatch.Selection.Track(null, null, null);
             UpdateCraftingPanel(gui, false);
             gui.m_tabUpgrade.interactable = true;
-            _open.interactable = false;
+            _tabButton.interactable = false;
         }
 
         /// <summary>
@@ -338,7 +338,7 @@ namespace ForgeOfDestiny.Repairs
         private void OnDestroy()
         {
             Close();
-            if (_open) Destroy(_open.gameObject);
+            if (_tabButton) Destroy(_tabButton.gameObject);
             foreach (Recipe recipe in _displayRecipes.Values) Destroy(recipe);
             _instance = null;
         }
@@ -347,7 +347,7 @@ namespace ForgeOfDestiny.Repairs
         private readonly Dictionary<ItemDrop, Recipe> _displayRecipes = new();
         private readonly ForgeRequirementPager _pages = new();
         private RepairService _service;
-        private Button _open;
+        private Button _tabButton;
         private InventoryGui _repairGui;
         private CraftingStation _repairForge;
         /// <summary>

@@ -85,11 +85,11 @@ internal sealed class ForgeRequirementPager
         {
             if (_button) UnityEngine.Object.Destroy(_button.gameObject);
 
-            var r = NativeForgeControls.Rect(parent, "ForgeOfDestiny.NextCostPage", 0f, 0f,
+            var rect = NativeForgeControls.Rect(parent, "ForgeOfDestiny.NextCostPage", 0f, 0f,
                 36f, 19f);
-            r.anchorMin = r.anchorMax = r.pivot = UnityEngine.Vector2.one;
-            r.anchoredPosition = new UnityEngine.Vector2(-1f, -1f);
-            _button = NativeForgeControls.Button(gui, r, "", () => _page = (_page + 1) % _pages, out _label);
+            rect.anchorMin = rect.anchorMax = rect.pivot = UnityEngine.Vector2.one;
+            rect.anchoredPosition = new UnityEngine.Vector2(-1f, -1f);
+            _button = NativeForgeControls.Button(gui, rect, "", () => _page = (_page + 1) % _pages, out _label);
         }
 
         // Wraps a page left over from a longer list, e.g. page index 2 becomes 0 when only 2 pages

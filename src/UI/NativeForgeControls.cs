@@ -19,16 +19,16 @@ internal static class NativeForgeControls
 {
     internal static RectTransform Rect(Transform parent, string name, float x, float y, float width, float height)
     {
-        var r = new GameObject(name, typeof(RectTransform)).transform as RectTransform;
+        var rect = new GameObject(name, typeof(RectTransform)).transform as RectTransform;
         // SetParent with worldPositionStays false keeps the local values set below, instead of
         // converting them to hold the world position.
-        r.SetParent(parent, false);
-        r.pivot = r.anchorMin = r.anchorMax = new Vector2(0f, 1f);
+        rect.SetParent(parent, false);
+        rect.pivot = rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
         // y is negated so callers pass distances measured down from the parent's top-left corner;
         // Rect(parent, n, 4, 10, ...) sits 4 units right and 10 units down.
-        r.anchoredPosition = new Vector2(x, -y);
-        r.sizeDelta = new Vector2(width, height);
-        return r;
+        rect.anchoredPosition = new Vector2(x, -y);
+        rect.sizeDelta = new Vector2(width, height);
+        return rect;
     }
 
     internal static Image ApplySkin(RectTransform rect, Image source)
@@ -62,11 +62,11 @@ internal static class NativeForgeControls
         label = Label(gui, rect, caption, 16f);
         // The label is created at the rect's current size, then stretched to the button with 3
         // units of padding on each side, so it follows later resizes.
-        RectTransform p = label.rectTransform;
-        p.anchorMin = Vector2.zero;
-        p.anchorMax = Vector2.one;
-        p.offsetMin = new Vector2(3f, 0f);
-        p.offsetMax = new Vector2(-3f, 0f);
+        RectTransform labelRect = label.rectTransform;
+        labelRect.anchorMin = Vector2.zero;
+        labelRect.anchorMax = Vector2.one;
+        labelRect.offsetMin = new Vector2(3f, 0f);
+        labelRect.offsetMax = new Vector2(-3f, 0f);
         return button;
     }
 
@@ -199,18 +199,18 @@ internal sealed class WardProtectionSlot
 
         // The caption copies the upgrade tab's text so it shares that font and material; it fills
         // a 17-high strip that sits 2 units above the slot.
-        var tmp = UnityEngine.Object.Instantiate(
+        var captionText = UnityEngine.Object.Instantiate(
             gui.m_tabUpgrade.GetComponentInChildren<TMPro.TMP_Text>(true), caption, false);
-        Stretch(tmp.rectTransform);
-        tmp.text = "Protection";
-        tmp.fontSize = 14;
-        tmp.fontSizeMin = 10;
-        tmp.fontSizeMax = 14;
-        tmp.enableAutoSizing = true;
-        tmp.alignment = TMPro.TextAlignmentOptions.Center;
-        tmp.raycastTarget = false;
-        tmp.gameObject.SetActive(true);
-        tmp.color = new UnityEngine.Color(1f, .84f, .48f);
+        Stretch(captionText.rectTransform);
+        captionText.text = "Protection";
+        captionText.fontSize = 14;
+        captionText.fontSizeMin = 10;
+        captionText.fontSizeMax = 14;
+        captionText.enableAutoSizing = true;
+        captionText.alignment = TMPro.TextAlignmentOptions.Center;
+        captionText.raycastTarget = false;
+        captionText.gameObject.SetActive(true);
+        captionText.color = new UnityEngine.Color(1f, .84f, .48f);
         TMPro.TMP_Text sourceCount = materialSlot.Find("res_amount").GetComponent<TMPro.TMP_Text>();
         // The count copies the native amount text and is pinned to an 18-high strip along the
         // bottom edge, from 3 to 21 units up.
@@ -291,17 +291,17 @@ internal sealed class WardProtectionSlot
     /// <summary>Narrows the native warning text so it does not overlap the slot.</summary>
     void MakeRoomForSlot()
     {
-        UnityEngine.RectTransform r = _warning.rectTransform;
-        var row = (UnityEngine.RectTransform)r.parent;
+        UnityEngine.RectTransform warningRect = _warning.rectTransform;
+        var row = (UnityEngine.RectTransform)warningRect.parent;
         // The slot's left edge is converted into the row's space, so both edges are compared in
         // the same coordinates.
         UnityEngine.Vector3 left = _slot.TransformPoint(new UnityEngine.Vector3(_slot.rect.xMin, 0f, 0f));
-        float rightEdge = row.rect.xMin + row.rect.width * r.anchorMax.x + _warningOffset.x;
+        float rightEdge = row.rect.xMin + row.rect.width * warningRect.anchorMax.x + _warningOffset.x;
         float available = row.InverseTransformPoint(left).x - 6f;
         // The offset only shrinks the text. If its right edge lies 20 units past the slot edge
         // minus a 6-unit gap, offsetMax.x moves 20 left; if the text already clears the slot, the
         // saved offset is kept.
-        r.offsetMax = new UnityEngine.Vector2(_warningOffset.x +
+        warningRect.offsetMax = new UnityEngine.Vector2(_warningOffset.x +
             UnityEngine.Mathf.Min(0f, available - rightEdge), _warningOffset.y);
         _warning.textWrappingMode = TMPro.TextWrappingModes.Normal;
         _warning.enableAutoSizing = true;

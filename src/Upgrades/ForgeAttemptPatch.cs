@@ -180,8 +180,8 @@ namespace ForgeOfDestiny.Upgrades
             // that list, and the following pop discards the result.
             int stationSuccessLoad = FindUnique(code, instruction => instruction.LoadsField(stationSuccess));
             int stationFailureLoad = FindUnique(code, instruction => instruction.LoadsField(stationFailure));
-            int firstEffects = code.FindIndex(stationSuccessLoad + 1, instruction => instruction.Calls(createEffects));
-            int secondEffects = code.FindIndex(stationFailureLoad + 1, instruction => instruction.Calls(createEffects));
+            int successEffects = code.FindIndex(stationSuccessLoad + 1, instruction => instruction.Calls(createEffects));
+            int failureEffects = code.FindIndex(stationFailureLoad + 1, instruction => instruction.Calls(createEffects));
             // AddItem is searched only between check and breakSite. FindIndex returns -1 when it
             // is absent, and the addCall < check + 4 test then rejects it.
             int addCall = code.FindIndex(check + 1, breakSite - check - 1, instruction => instruction.Calls(addResult));
@@ -194,13 +194,13 @@ namespace ForgeOfDestiny.Upgrades
             // one. The AddItem tests capture the native bool local added and the ItemData local
             // result that stores AddItem's return.
             if (removalEnd >= check || breakSite >= applied || applied >= consumeCall
-                || consumeCall >= stationSuccessLoad || firstEffects <= stationSuccessLoad
-                || firstEffects >= stationFailureLoad || secondEffects <= stationFailureLoad
+                || consumeCall >= stationSuccessLoad || successEffects <= stationSuccessLoad
+                || successEffects >= stationFailureLoad || failureEffects <= stationFailureLoad
                 || noCostCall <= applied || code[noCostCall - 1].opcode != OpCodes.Ldarg_1
                 || code[noCostCall + 1].opcode != OpCodes.Brtrue && code[noCostCall + 1].opcode != OpCodes.Brtrue_S
                 || code[noCostCall + 1].operand is not Label bypassRemoval
                 || !code[consumeCall + 1].labels.Contains(bypassRemoval)
-                || code[firstEffects + 1].opcode != OpCodes.Pop || code[secondEffects + 1].opcode != OpCodes.Pop
+                || code[successEffects + 1].opcode != OpCodes.Pop || code[failureEffects + 1].opcode != OpCodes.Pop
                 || addCall < check + 4 || addCall + 2 >= breakSite
                 || code[addCall - 3].opcode != OpCodes.Ldloc && code[addCall - 3].opcode != OpCodes.Ldloc_S
                 || code[addCall - 3].operand is not LocalBuilder added || added.LocalType != typeof(bool)
@@ -250,7 +250,7 @@ namespace ForgeOfDestiny.Upgrades
             CodeInstruction clearSelection = new(OpCodes.Ldarg_0) { labels = { abandon } };
 
             // Completion visuals receive the spawned effects before they are discarded.
-            code.InsertRange(secondEffects + 1, [
+            code.InsertRange(failureEffects + 1, [
                 new CodeInstruction(OpCodes.Dup),
                 new CodeInstruction(OpCodes.Ldloc, settlement),
                 CodeInstruction.Call(typeof(ForgeCompletionEffects), nameof(ForgeCompletionEffects.AfterFailure))
@@ -259,7 +259,7 @@ namespace ForgeOfDestiny.Upgrades
             // NoCostCheat, break site, check, removal, method start), so every earlier index is
             // still valid when used. The dup keeps the spawned array for the native pop after the
             // callback consumes its copy.
-            code.InsertRange(firstEffects + 1, [
+            code.InsertRange(successEffects + 1, [
                 new CodeInstruction(OpCodes.Dup),
                 new CodeInstruction(OpCodes.Ldloc, outcome),
                 CodeInstruction.Call(typeof(ForgeCompletionEffects), nameof(ForgeCompletionEffects.AfterSuccess))

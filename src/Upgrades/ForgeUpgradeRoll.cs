@@ -117,12 +117,12 @@ internal static class ForgeUpgradeRoll
 
         // Requirements and payment are checked for the quality two levels above the current one,
         // so an item at quality 3 must meet the quality 5 cost.
-        var nextQuality = item.m_quality + 2;
+        var targetQuality = item.m_quality + 2;
         if (!Costs.ForgeCosts.AreWaived(player)
-            && !player.HaveRequirements(recipe, false, nextQuality, 1)) return false;
+            && !player.HaveRequirements(recipe, false, targetQuality, 1)) return false;
 
         // This check runs even when costs are waived.
-        if (!UpgradeSelectionPatch.Payment.HasValidCost(player, item, recipe, nextQuality)) return false;
+        if (!UpgradeSelectionPatch.Payment.HasValidCost(player, item, recipe, targetQuality)) return false;
 
         // Finally, the recipe must be among those the player can currently use.
         var available = new List<Recipe>();
@@ -164,8 +164,8 @@ internal static class ForgeUpgradeRoll
         item.m_cheated = nativeCheated || doubled && before;
         // True when the flag changed in either direction; it is passed as the second argument to
         // Changed.
-        var trueCheat = before != item.m_cheated;
-        InventoryChanged(player.GetInventory(), true, trueCheat);
+        var cheatChanged = before != item.m_cheated;
+        InventoryChanged(player.GetInventory(), true, cheatChanged);
         if (doubled)
             player.Message(MessageHud.MessageType.Center,
                 Items.DamagedItem.Localize(

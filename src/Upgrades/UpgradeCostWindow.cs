@@ -45,7 +45,7 @@ internal sealed class UpgradeCostWindow : MonoBehaviour
     private float _nextRefresh;
     private readonly ForgeRequirementPager _pages = new();
     private UpgradeQuote _quote = new();
-    private string[] _options = [];
+    private string[] _trophyOptions = [];
 
     internal void Initialize(UpgradePayment payment, UpgradeSelection selection)
     {
@@ -118,7 +118,7 @@ internal sealed class UpgradeCostWindow : MonoBehaviour
         }
         // The trophy slot needs a positive count, at least one known trophy, and a slot left after
         // the native materials.
-        bool showTrophy = _quote.TrophyCount > 0 && _options.Length > 0 && materialSlots < slots.Length;
+        bool showTrophy = _quote.TrophyCount > 0 && _trophyOptions.Length > 0 && materialSlots < slots.Length;
         // Example: 4 slots, 1 native material and a trophy leave 2 slots for extra materials. The
         // pager gets slot index 2, the last of them, and returns an offset into the quote's list.
         int materialCapacity = slots.Length - materialSlots - (showTrophy ? 1 : 0);
@@ -212,9 +212,9 @@ internal sealed class UpgradeCostWindow : MonoBehaviour
         _quotedFree = free;
         _quote = _payment.Preview(player, item, recipe);
         // Sorted so DrawTrophySlot cycles in a stable order.
-        _options = _quote.Trophies.Keys.OrderBy(prefab => prefab, StringComparer.Ordinal).ToArray();
+        _trophyOptions = _quote.Trophies.Keys.OrderBy(prefab => prefab, StringComparer.Ordinal).ToArray();
         // Stock and payability come from the same quote, so the slot text and button state agree.
-        _trophyStock = UpgradeCostCalculator.GetTrophyStock(_quote.Materials, _options, _quote.Available);
+        _trophyStock = UpgradeCostCalculator.GetTrophyStock(_quote.Materials, _trophyOptions, _quote.Available);
         _canPay = UpgradePayment.GetPayment(_quote) is not null;
     }
 
@@ -268,7 +268,7 @@ internal sealed class UpgradeCostWindow : MonoBehaviour
     {
         // Cycles the icon once per second through the sorted options. showTrophy guarantees there
         // is at least one.
-        string prefab = _options[Mathf.FloorToInt(Time.fixedTime) % _options.Length];
+        string prefab = _trophyOptions[Mathf.FloorToInt(Time.fixedTime) % _trophyOptions.Length];
         string title = DamagedItem.Localize("Trophies", "Trofea");
         string biome = Localization.instance.Localize(BiomeSector.GetBiomeName(_quote.Biome));
         string name = Localization.instance.Localize(_quote.Trophies[prefab]);

@@ -162,8 +162,8 @@ namespace ForgeOfDestiny.Upgrades
 
             if (percent > decimal.Zero)
             {
-                var updatedNative = ItemRecipes.Ingredients(recipe, targetLevel);
-                var materials = UpgradeCostCalculator.PriceMaterials(updatedNative, percent);
+                var levelIngredients = ItemRecipes.Ingredients(recipe, targetLevel);
+                var materials = UpgradeCostCalculator.PriceMaterials(levelIngredients, percent);
                 // A material sharing a name with a native upgrader resource could never be paid,
                 // because EligibleStack excludes such stacks, so it is treated as unpriceable.
                 if (materials == null || materials.Any(material => quote.NativeResourceNames.Contains(material.DisplayName)))
