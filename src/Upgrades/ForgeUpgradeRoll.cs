@@ -27,8 +27,6 @@ internal static class ForgeUpgradeRoll
         AccessTools.MethodDelegate<System.Action<Inventory, bool, bool>>(
             AccessTools.Method(typeof(Inventory), "Changed"));
 
-    // Configuration registry
-
     internal static void BindConfig(ConfigFile config)
     {
         _doubleChance = Bind(config, "Forge", "DoubleUpgradeChance", 3f,
@@ -42,8 +40,6 @@ internal static class ForgeUpgradeRoll
                 + "Maksymalny poziom w Kuźni potencjału. 0 wyłącza dodatkowy limit.",
                 new AcceptableValueRange<int>(0, int.MaxValue)));
     }
-
-    // Capacity checks
 
     internal static bool IsCapped(Player player, ItemDrop.ItemData? item)
         => item != null && player != null
@@ -73,8 +69,6 @@ internal static class ForgeUpgradeRoll
 
     internal static bool CanReach(int quality, int steps)
         => UpgradeRollService.CanReachLevel(quality, steps, _maxItemLevel!.Value);
-
-    // Outcome resolution
 
     /// <summary>Resolves an outcome from the chance, the roll and the configured double-success share.
     /// Rozstrzyga wynik na podstawie szansy, rzutu i skonfigurowanej części podwójnego sukcesu.</summary>
